@@ -261,10 +261,6 @@ public class SRoutingAgent : RoutingAgent
                             // caller can name the refused address in the bounce.
                             sProhibitedAddress = strSendAsAddress;
                             bool bMatched = server.AddressBook.IsSameRecipient(new RoutingAddress(strSendAsAddress), oFromAddress);
-                            // The address-book match is always overwritten with false here, so the
-                            // branch below that returns the address directly never runs and every
-                            // request goes through the group and proxy check.
-                            bMatched = false;
                             if (bMatched)
                             {
                                 oRetAddress = strSendAsAddress;
