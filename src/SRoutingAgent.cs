@@ -442,6 +442,13 @@ public class SRoutingAgent : RoutingAgent
                              // The entry is rebound over LDAP because the Global Catalog copy may
                              // lack attributes that are not replicated to it.
                              string sLDAPEntryPath = oSearchResult.Path.Replace("GC:", "LDAP:");
+                             try
+                             {
+                                 oDT.Dispose();
+                             }
+                             catch
+                             {
+                             }
                              oDT = null;
                              try
                              {
@@ -488,14 +495,21 @@ public class SRoutingAgent : RoutingAgent
                                  }
                              }
                          }
+                         try
+                         {
+                             oSearchResultCollection.Dispose();
+                         }
+                         catch
+                         {
+                         }
                          oSearchResultCollection = null;                         
                      }
                  }
              }
          }
 
-       // oDT holds only the last entry opened; entries from earlier loop passes are left for the
-       // finaliser.
+       // oDT holds only the last entry opened; entries from earlier loop passes were disposed in
+       // the loop.
        try
        {
          oDT.Dispose();

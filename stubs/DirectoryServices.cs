@@ -222,8 +222,11 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : List<SearchResult>
+    public class SearchResultCollection : List<SearchResult>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     public class SearchResult
