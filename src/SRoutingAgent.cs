@@ -189,10 +189,10 @@ public class SRoutingAgent : RoutingAgent
         sProhibitedAddress = "";
         // The classification is looked up first at its fixed path in the configuration container,
         // then by a Global Catalog search when that yields nothing.
-        string strClassificationDisplayName = getClassifictaionDisplayName1(strClassificationGUID);        
+        string strClassificationDisplayName = getClassificationDisplayNameAtFixedPath(strClassificationGUID);        
         if (string.IsNullOrEmpty(strClassificationDisplayName))
         {
-            strClassificationDisplayName = getClassifictaionDisplayName2(strClassificationGUID);
+            strClassificationDisplayName = getClassificationDisplayNameFromGlobalCatalog(strClassificationGUID);
         }
         if (!string.IsNullOrEmpty(strClassificationDisplayName))
         {
@@ -294,12 +294,12 @@ public class SRoutingAgent : RoutingAgent
     /// Reads the displayName of the classification named by the GUID under the fixed Default
     /// classification path; returns empty on any failure.
     /// </summary>
-    private string getClassifictaionDisplayName1(string sN)
+    private string getClassificationDisplayNameAtFixedPath(string strClassificationGUID)
     {
-       string sDName = "";
+       string sDisplayName = "";
        
-       if (string.IsNullOrEmpty(sN))
-         return sDName;
+       if (string.IsNullOrEmpty(strClassificationGUID))
+         return sDisplayName;
 
        DirectoryEntry oDRootEntry = null;
        try
@@ -328,7 +328,7 @@ public class SRoutingAgent : RoutingAgent
          {
              // The classification object's CN is taken to be its GUID string, placed under the
              // configuration naming context read from rootDSE.
-             sLDAPDEntryPath = "LDAP://" + sDNSHostName + "/CN=" + sN;
+             sLDAPDEntryPath = "LDAP://" + sDNSHostName + "/CN=" + strClassificationGUID;
              sLDAPDEntryPath = sLDAPDEntryPath + ",CN=Default,CN=Message Classifications,CN=Transport Settings,CN=First Organization,CN=Microsoft Exchange,CN=Services,";
              sLDAPDEntryPath = sLDAPDEntryPath + sRootDomainNamingContext;
              try
@@ -344,7 +344,7 @@ public class SRoutingAgent : RoutingAgent
             {
                 try
                 {
-                   sDName = oDEntry.Properties["displayName"].Value.ToString();
+                   sDisplayName = oDEntry.Properties["displayName"].Value.ToString();
                 }
                 catch
                 {
@@ -367,19 +367,19 @@ public class SRoutingAgent : RoutingAgent
          {
          }
        
-       return sDName;
+       return sDisplayName;
     }
 
     /// <summary>
     /// Searches the Global Catalog for classifications named "From:*" and returns the display name
     /// of the one whose ID matches the GUID, ignoring case.
     /// </summary>
-    private string getClassifictaionDisplayName2(string sN)
+    private string getClassificationDisplayNameFromGlobalCatalog(string strClassificationGUID)
     {
-       string sDName = "";
+       string sDisplayName = "";
 
-       if (string.IsNullOrEmpty(sN))
-         return sDName;
+       if (string.IsNullOrEmpty(strClassificationGUID))
+         return sDisplayName;
 
        DirectoryEntry oDRootEntry = null;
        DirectoryEntry oDEntry = null;
@@ -480,11 +480,11 @@ public class SRoutingAgent : RoutingAgent
                                      catch
                                      {
                                      }
-                                     if (string.Compare(strMessageClassificationID, sN, true) == 0)
+                                     if (string.Compare(strMessageClassificationID, strClassificationGUID, true) == 0)
                                      {
                                          try
                                          {
-                                             sDName = oDT.Properties["displayName"].Value.ToString();                                 
+                                             sDisplayName = oDT.Properties["displayName"].Value.ToString();                                 
                                              break;
                                          }
                                          catch
@@ -542,7 +542,7 @@ public class SRoutingAgent : RoutingAgent
        {
        }
        
-       return sDName;
+       return sDisplayName;
     }
 
     /// <summary>
