@@ -203,16 +203,14 @@ public class SRoutingAgent : RoutingAgent
                 string strAddr = strClassificationDisplayName.Substring(6).Trim();
                 if (!string.IsNullOrEmpty(strAddr))
                 {
-                    int iInd=0;
-
-                    iInd = strAddr.LastIndexOf("@");
-                    if (iInd > -1)
+                    int iAtPos = strAddr.LastIndexOf("@");
+                    if (iAtPos > -1)
                     {
                         string strSendAsAddress=strAddr;                        
                         string strAddrLocalPart="";
                         string strAddrDomainPart = "";
                         int iPos = strSendAsAddress.LastIndexOf(" ");
-                        if ((iPos > -1) && (iPos < iInd))
+                        if ((iPos > -1) && (iPos < iAtPos))
                         {
                             strSendAsDisplayName = strSendAsAddress.Substring(0, iPos).Trim();
                             strSendAsAddress = strSendAsAddress.Substring(iPos).Trim();                            
@@ -221,26 +219,26 @@ public class SRoutingAgent : RoutingAgent
                         {
                             strSendAsAddress = strSendAsAddress.Substring(0, strSendAsAddress.Length - 1);
                         }
-                        int iParenthesisPos = -1;
+                        int iAngleBracketPos = -1;
                         try
                         {
-                            iParenthesisPos = strSendAsAddress.LastIndexOf("<");
+                            iAngleBracketPos = strSendAsAddress.LastIndexOf("<");
                         }
                         catch
                         {
                         }
                         // The bound keeps a lone trailing "<" from producing an empty address.
-                        if ((iParenthesisPos > -1) && (iParenthesisPos < strSendAsAddress.Length - 1))
+                        if ((iAngleBracketPos > -1) && (iAngleBracketPos < strSendAsAddress.Length - 1))
                         {
-                            strSendAsAddress = strSendAsAddress.Substring(iParenthesisPos + 1).Trim();
+                            strSendAsAddress = strSendAsAddress.Substring(iAngleBracketPos + 1).Trim();
                         }
-                        iInd = strSendAsAddress.LastIndexOf("@");
-                        if (iInd > -1)
+                        iAtPos = strSendAsAddress.LastIndexOf("@");
+                        if (iAtPos > -1)
                         {
-                            strAddrLocalPart = strSendAsAddress.Substring(0, iInd);
+                            strAddrLocalPart = strSendAsAddress.Substring(0, iAtPos);
                             // The domain part keeps its leading "@", so the later proxy match on
                             // "@example.com" cannot also match "notexample.com".
-                            strAddrDomainPart = strSendAsAddress.Substring(iInd);                            
+                            strAddrDomainPart = strSendAsAddress.Substring(iAtPos);                            
                         }
 
                         string strLocalPart="";
@@ -313,24 +311,24 @@ public class SRoutingAgent : RoutingAgent
        if (oDRootEntry!=null)
        {
          string sDNSHostName = "";
-         string sRootDomainNamingContext = "";
+         string sConfigurationNamingContext = "";
          try
          {
              sDNSHostName = oDRootEntry.Invoke("GET", new object[] { "dnshostname" }).ToString();
-             sRootDomainNamingContext = oDRootEntry.Invoke("GET", new object[] { "configurationNamingContext" }).ToString();
+             sConfigurationNamingContext = oDRootEntry.Invoke("GET", new object[] { "configurationNamingContext" }).ToString();
          }
          catch
          {
          }
          DirectoryEntry oDEntry = null;
          string sLDAPDEntryPath = "";
-         if ((!string.IsNullOrEmpty(sDNSHostName)) && (!string.IsNullOrEmpty(sRootDomainNamingContext)))
+         if ((!string.IsNullOrEmpty(sDNSHostName)) && (!string.IsNullOrEmpty(sConfigurationNamingContext)))
          {
              // The classification object's CN is taken to be its GUID string, placed under the
              // configuration naming context read from rootDSE.
              sLDAPDEntryPath = "LDAP://" + sDNSHostName + "/CN=" + strClassificationGUID;
              sLDAPDEntryPath = sLDAPDEntryPath + ",CN=Default,CN=Message Classifications,CN=Transport Settings,CN=First Organization,CN=Microsoft Exchange,CN=Services,";
-             sLDAPDEntryPath = sLDAPDEntryPath + sRootDomainNamingContext;
+             sLDAPDEntryPath = sLDAPDEntryPath + sConfigurationNamingContext;
              try
              {
                 oDEntry = new DirectoryEntry(sLDAPDEntryPath);
@@ -384,7 +382,7 @@ public class SRoutingAgent : RoutingAgent
        DirectoryEntry oDRootEntry = null;
        DirectoryEntry oDEntry = null;
        DirectorySearcher oDSearcher = null;
-       DirectoryEntry oDT = null;
+       DirectoryEntry oDClassificationEntry = null;
        try
        {
          oDRootEntry = new DirectoryEntry("GC://rootdse");         
@@ -444,25 +442,25 @@ public class SRoutingAgent : RoutingAgent
                              string sLDAPEntryPath = oSearchResult.Path.Replace("GC:", "LDAP:");
                              try
                              {
-                                 oDT.Dispose();
+                                 oDClassificationEntry.Dispose();
                              }
                              catch
                              {
                              }
-                             oDT = null;
+                             oDClassificationEntry = null;
                              try
                              {
-                                 oDT = new DirectoryEntry(sLDAPEntryPath);
+                                 oDClassificationEntry = new DirectoryEntry(sLDAPEntryPath);
                              }
                              catch
                              {
                              }
-                             if (oDT != null)
+                             if (oDClassificationEntry != null)
                              {
                                  byte[] arMessageClassificationID = null;
                                  try
                                  {
-                                     arMessageClassificationID = (byte[])oDT.Properties["msExchMessageClassificationID"].Value;
+                                     arMessageClassificationID = (byte[])oDClassificationEntry.Properties["msExchMessageClassificationID"].Value;
                                  }
                                  catch
                                  {
@@ -484,7 +482,7 @@ public class SRoutingAgent : RoutingAgent
                                      {
                                          try
                                          {
-                                             sDisplayName = oDT.Properties["displayName"].Value.ToString();                                 
+                                             sDisplayName = oDClassificationEntry.Properties["displayName"].Value.ToString();                                 
                                              break;
                                          }
                                          catch
@@ -508,11 +506,11 @@ public class SRoutingAgent : RoutingAgent
              }
          }
 
-       // oDT holds only the last entry opened; entries from earlier loop passes were disposed in
-       // the loop.
+       // oDClassificationEntry holds only the last entry opened; entries from earlier loop passes
+       // were disposed in the loop.
        try
        {
-         oDT.Dispose();
+         oDClassificationEntry.Dispose();
        }
        catch
        {
